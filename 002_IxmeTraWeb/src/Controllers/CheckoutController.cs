@@ -8,7 +8,7 @@ namespace IxmeTra.Web.Controllers;
 public sealed class CheckoutController(BrirotixClient brirotix, BrirotixSettings settings, ILogger<CheckoutController> logger) : Controller
 {
     [HttpGet("/")]
-    public IActionResult Index() => View(settings.PublicKey);
+    public IActionResult Index() => View(model: settings.PublicKey);
 
     [HttpPost("api/checkout/payments")]
     [ValidateAntiForgeryToken]
