@@ -40,6 +40,17 @@ public sealed class CheckoutTests : IClassFixture<WebApplicationFactory<Program>
     }
 
     [Fact]
+    public async Task CheckoutPage_CarriesPublicKeyAndAntiforgeryToken()
+    {
+        var response = await client.GetAsync("/");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.Contains(JsonSerializer.Serialize(site.Services.GetRequiredService<BrirotixSettings>().PublicKey), html);
+        Assert.Contains("name=\"__RequestVerificationToken\"", html);
+    }
+
+    [Fact]
     public async Task CreatePayment_SendsServerValuesToGatewayAndPassesItsAnswerThrough()
     {
         gateway.Status = HttpStatusCode.Created;
